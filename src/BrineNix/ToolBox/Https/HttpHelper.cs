@@ -67,7 +67,6 @@ namespace BrineNix.ToolBox.Https
             request.ServicePoint.UseNagleAlgorithm = true;
             request.ServicePoint.MaxIdleTime = 60000;
             request.ServicePoint.ConnectionLimit = 256000;
-            request.Connection = "keep-alive";
             request.ServicePoint.UseNagleAlgorithm = true;
             request.ServicePoint.MaxIdleTime = 64000;
             request.ServicePoint.ConnectionLimit = 256000;
@@ -76,6 +75,7 @@ namespace BrineNix.ToolBox.Https
             request.MaximumResponseHeadersLength = 256000;
             request.MaximumAutomaticRedirections = 256000;
             request.Headers.Add("x-request-from", Singleton);
+            request.UserAgent = userAgent ?? DefaultUserAgent;
             request.UseDefaultCredentials = true;
             if (null != timeout)
             {
