@@ -114,6 +114,21 @@ namespace BrineNix.ToolBox.Tests
             }
         }
 
+        [Fact]
+        public async Task Post_SendsFormUserAgentAndCookies_ReturnsBody()
+        {
+            using (var listener = Start(out var url))
+            {
+                var served = Answer(listener, "async saved");
+                Assert.Equal("async saved", await HttpHelper.Post(url + "async", Form, 5000, "Tester/3.0", Encoding.UTF8, Cookies()));
+                var (request, body) = await served;
+                Assert.Equal("POST", request.HttpMethod);
+                Assert.Equal(EncodedForm, body);
+                Assert.Equal("Tester/3.0", request.UserAgent);
+                Assert.Equal("s42", request.Cookies["session"]?.Value);
+            }
+        }
+
         #endregion
     }
 }

@@ -133,13 +133,16 @@ namespace BrineNix.ToolBox.Https
                 MaxAutomaticRedirections = 256000,
                 UseDefaultCredentials = true
             };
+            if (null != cookies)
+            {
+                handle.CookieContainer.Add(cookies);
+            }
             using (var client = new HttpClient(handle))
             {
                 client.BaseAddress = new Uri(url);
                 client.Timeout = TimeSpan.FromMilliseconds(timeout.Value);
                 client.DefaultRequestHeaders.Add(@"x-request-from", Singleton);
-                client.DefaultRequestHeaders.Add(@"Content-Type", requestEncoding.EncodingName);
-                client.DefaultRequestHeaders.Add(@"Content-Type", @"application/x-www-form-urlencoded");
+                client.DefaultRequestHeaders.TryAddWithoutValidation(@"User-Agent", userAgent ?? DefaultUserAgent);
                 var formContent = new FormUrlEncodedContent(parameters);
                 var response = await client.PostAsync(url, formContent);
                 var responseString = await response.Content.ReadAsStringAsync();
