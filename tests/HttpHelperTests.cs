@@ -126,6 +126,8 @@ namespace BrineNix.ToolBox.Tests
                 Assert.Equal(EncodedForm, body);
                 Assert.Equal("Tester/3.0", request.UserAgent);
                 Assert.Equal("s42", request.Cookies["session"]?.Value);
+                served = Answer(listener, "no timeout");
+                Assert.Equal("no timeout", await HttpHelper.Post(url, Form, null, null, Encoding.UTF8, null));
             }
         }
 

@@ -140,7 +140,10 @@ namespace BrineNix.ToolBox.Https
             using (var client = new HttpClient(handle))
             {
                 client.BaseAddress = new Uri(url);
-                client.Timeout = TimeSpan.FromMilliseconds(timeout.Value);
+                if (null != timeout)
+                {
+                    client.Timeout = TimeSpan.FromMilliseconds(timeout.Value);
+                }
                 client.DefaultRequestHeaders.Add(@"x-request-from", Singleton);
                 client.DefaultRequestHeaders.TryAddWithoutValidation(@"User-Agent", userAgent ?? DefaultUserAgent);
                 var formContent = new FormUrlEncodedContent(parameters);
