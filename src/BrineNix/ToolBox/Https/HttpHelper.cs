@@ -14,7 +14,7 @@ namespace BrineNix.ToolBox.Https
     public class HttpHelper
     {
         #region
-        private static readonly string Singleton = "HttpAgent/1.1.0.$(ProjectRevision)";
+        private static readonly string RequestFrom = "HttpAgent/1.1.0.$(ProjectRevision)";
         private static int SingletonLock = 0;
         private static string DefaultUserAgent = "HttpAgent/1.1.0.$(ProjectRevision)";
         public static HttpWebResponse GetHttpResponse(string url, int? timeout, string userAgent, CookieCollection cookies)
@@ -74,7 +74,7 @@ namespace BrineNix.ToolBox.Https
             request.CachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.CacheIfAvailable);
             request.MaximumResponseHeadersLength = 256000;
             request.MaximumAutomaticRedirections = 256000;
-            request.Headers.Add("x-request-from", Singleton);
+            request.Headers.Add("x-request-from", RequestFrom);
             request.UserAgent = userAgent ?? DefaultUserAgent;
             request.UseDefaultCredentials = true;
             if (null != timeout)
@@ -127,7 +127,7 @@ namespace BrineNix.ToolBox.Https
         public static async Task<string> Post(string url, IDictionary<string, string> parameters,
             int? timeout, string userAgent, Encoding requestEncoding, CookieCollection cookies)
         {
-            var handle = new HttpClientHandler()
+            var handler = new HttpClientHandler()
             {
                 AutomaticDecompression = DecompressionMethods.GZip,
                 MaxAutomaticRedirections = 256000,
@@ -135,16 +135,16 @@ namespace BrineNix.ToolBox.Https
             };
             if (null != cookies)
             {
-                handle.CookieContainer.Add(cookies);
+                handler.CookieContainer.Add(cookies);
             }
-            using (var client = new HttpClient(handle))
+            using (var client = new HttpClient(handler))
             {
                 client.BaseAddress = new Uri(url);
                 if (null != timeout)
                 {
                     client.Timeout = TimeSpan.FromMilliseconds(timeout.Value);
                 }
-                client.DefaultRequestHeaders.Add(@"x-request-from", Singleton);
+                client.DefaultRequestHeaders.Add(@"x-request-from", RequestFrom);
                 client.DefaultRequestHeaders.TryAddWithoutValidation(@"User-Agent", userAgent ?? DefaultUserAgent);
                 var formContent = new FormUrlEncodedContent(parameters);
                 var response = await client.PostAsync(url, formContent);
