@@ -148,8 +148,7 @@ namespace BrineNix.ToolBox.Https
                 client.DefaultRequestHeaders.TryAddWithoutValidation(@"User-Agent", userAgent ?? DefaultUserAgent);
                 var formContent = new FormUrlEncodedContent(parameters);
                 var response = await client.PostAsync(url, formContent);
-                var responseString = await response.Content.ReadAsStringAsync();
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
             }
         }
 
